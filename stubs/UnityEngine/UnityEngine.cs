@@ -118,16 +118,15 @@ namespace UnityEngine
             IProgress<float> progress, CancellationToken token)
         {
             string key = Caching.Key(url, version);
-            if (Caching.IsVersionCached(url, version))
+            AssetBundle bundle;
+            if (Caching.bundles.TryGetValue(key, out bundle))
             {
                 progress?.Report(1f);
+                return bundle;
             }
-            else
-            {
-                WWW www = await Fetch(url, new Dictionary<string, string>(), progress, token);
-                Caching.bundles[key] = new AssetBundle { name = Path.GetFileName(new Uri(url).LocalPath), bytes = www.bytes };
-            }
-            return Caching.bundles[key];
+            WWW www = await Fetch(url, new Dictionary<string, string>(), progress, token);
+            bundle = new AssetBundle { name = Path.GetFileName(new Uri(url).LocalPath), bytes = www.bytes };
+            return Caching.bundles[key] = bundle;
         }
     }
 
