@@ -162,12 +162,9 @@ namespace patch
             }
         }
 
-        /// <summary>
-        /// Despite the parameter name, this filters on builtin, not on cache state.
-        /// </summary>
-        public IEnumerable<PatchFileInfo> GetBuiltinList(bool cached)
+        public IEnumerable<PatchFileInfo> GetBuiltinList(bool builtin)
         {
-            if (cached)
+            if (builtin)
             {
                 return ListPatchFileInfo.Where(info => info.builtin);
             }
