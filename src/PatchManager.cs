@@ -180,8 +180,8 @@ namespace patch
         public PatchFileInfo GetPatchFileInfo(string name)
         {
             PatchFileInfo patchFileInfo = null;
-            int i = 0, nLength = ListPatchFileInfo.Count;
-            for (i = 0; i < nLength; ++i)
+            int nLength = ListPatchFileInfo.Count;
+            for (int i = 0; i < nLength; ++i)
             {
                 PatchFileInfo info = ListPatchFileInfo[i];
                 if (info.name == name)
@@ -201,8 +201,7 @@ namespace patch
         /// </summary>
         public IEnumerable<PatchFileInfo> GetTypeList(TypeFlag flag, bool or)
         {
-            IEnumerable<PatchFileInfo> list =
-                ListPatchFileInfo.Where(info =>
+            return ListPatchFileInfo.Where(info =>
                 {
                     bool ret = true;
                     if ((flag & TypeFlag.Builtin) != 0)
@@ -264,7 +263,6 @@ namespace patch
 
                     return ret;
                 });
-            return list;
         }
 
         public IEnumerable<PatchFileInfo> GetNeedDownloadList()
@@ -275,8 +273,7 @@ namespace patch
 
         public long GetNeedDownloadByte()
         {
-            long needByte = GetBuiltinList(false).Where(x => !x.IsVersionCached()).Sum(x => x.size);
-            return needByte;
+            return GetBuiltinList(false).Where(x => !x.IsVersionCached()).Sum(x => x.size);
         }
 
         public bool LoadFromCacheOrDownloadAll(IEnumerable<PatchFileInfo> infos,
